@@ -179,7 +179,7 @@ namespace UCHLuckyWheel
         void OnDestroy()
         {
             // harmony stays null when the mod was disabled in Awake.
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
         }
 
         internal static void LogVerbose(string msg)
