@@ -144,7 +144,6 @@ namespace UnityEngine.Networking
         /// <summary>HOST: starts the server with this game's own client on it (its connection has hostId -1).</summary>
         public static NetworkClient StartHost()
         {
-            Shutdown();
             active = true;
             var client = new NetworkClient();
             var local = new NetworkConnection { hostId = -1 };
@@ -174,13 +173,13 @@ namespace UnityEngine.Networking
             objects[lastNetId] = go;
         }
 
-        /// <summary>HOST: stops the server; handlers, connections and spawned objects are gone.</summary>
+        /// <summary>HOST: stops the server: its handlers, connections and registered prefabs are gone;
+        /// spawned objects stay known to this game's client.</summary>
         public static void Shutdown()
         {
             active = false;
             handlers.Clear();
             conns.Clear();
-            objects.Clear();
             ClientScene.prefabs.Clear();
         }
     }
