@@ -79,12 +79,13 @@ namespace UCHLuckyWheel.Tests
         public static LuckyWheelTrap Trap(Placeable wheel) => wheel.GetComponent<LuckyWheelTrap>();
 
         /// <summary>HOST's Steam lobby with this player and others, each carrying that version ("" for none).</summary>
-        public static void SteamLobby(params string[] others)
+        public static Steamworks.CSteamID SteamLobby(params string[] others)
         {
             Steamworks.CSteamID lobby = Steamworks.SteamHost.NewLobby();
             foreach (string version in others)
                 Steamworks.SteamHost.SetMemberData(lobby, Steamworks.SteamHost.AddMember(lobby, "Other"), "uchluckywheel", version);
             new GameObject("Steam").AddComponent<SteamMatchmaker>().SteamLobby = new SteamMatchmaker.Lobby { LobbyID = lobby };
+            return lobby;
         }
 
         public static byte[] Bytes(MessageBase msg)
