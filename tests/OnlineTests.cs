@@ -78,6 +78,7 @@ namespace UCHLuckyWheel.Tests
             NetworkServer.Receive(asker, 20101, World.Bytes(new WheelMsg { BlockId = wheel.ID, CharNetId = remote.netId.Value }));
 
             Assert.True(World.Logged("'Remote' gefangen auf Block id=1; Risiko-Stufe 0"));
+            Assert.Empty(NetworkServer.connections.Single(c => c.hostId == -1).sent);
             foreach (NetworkConnection conn in new[] { asker, other })
             {
                 var sent = Assert.Single(conn.sent);

@@ -96,7 +96,7 @@ namespace UnityEngine.Networking
         internal Action<short, byte[]> deliver;
         public int hostId;
         public int connectionId;
-        /// <summary>HOST: what was sent to a remote player, in order.</summary>
+        /// <summary>HOST: what was sent on this connection, in order.</summary>
         public readonly List<KeyValuePair<short, byte[]>> sent = new List<KeyValuePair<short, byte[]>>();
 
         public virtual bool Send(short msgType, MessageBase msg)
@@ -104,8 +104,8 @@ namespace UnityEngine.Networking
             var writer = new NetworkWriter();
             msg.Serialize(writer);
             byte[] bytes = writer.ToArray();
-            if (deliver != null) deliver(msgType, bytes);
-            else sent.Add(new KeyValuePair<short, byte[]>(msgType, bytes));
+            sent.Add(new KeyValuePair<short, byte[]>(msgType, bytes));
+            deliver?.Invoke(msgType, bytes);
             return true;
         }
 
@@ -119,7 +119,7 @@ namespace UnityEngine.Networking
     public class NetworkClient
     {
         readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
-        /// <summary>To the server: on the host in-process, else kept for HOST to read.</summary>
+        /// <summary>To the server: on the host in-process; HOST reads what was sent.</summary>
         public NetworkConnection connection { get; } = new NetworkConnection { hostId = 0 };
 
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
