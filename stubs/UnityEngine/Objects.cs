@@ -206,13 +206,11 @@ namespace UnityEngine
 
         internal void DestroyTree()
         {
+            // Disabled once here, children included; inactive from then on, so nothing below disables again.
             Disable(this);
+            active = false;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyTree();
-            foreach (Component c in components.Skip(1).ToArray())
-            {
-                if (c is MonoBehaviour mb && mb.awoken) mb.Send("OnDestroy");
-                c.destroyed = true;
-            }
+            foreach (Component c in components.Skip(1).ToArray()) Remove(c);
             transform.SetParent(null, false);
             transform.destroyed = destroyed = true;
             live.Remove(this);
