@@ -34,7 +34,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != pixels.Length) throw new ArgumentException("SetPixels: wrong number of pixels");
@@ -94,7 +93,6 @@ namespace UnityEngine
         public Material sharedMaterial { get; set; }
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
-        public bool enabled { get; set; } = true;
 
         /// <summary>Sorting layers are numbered in the order their names are first used.</summary>
         public string sortingLayerName

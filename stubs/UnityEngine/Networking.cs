@@ -95,7 +95,6 @@ namespace UnityEngine.Networking
     {
         internal Action<short, byte[]> deliver;
         public int hostId;
-        public int connectionId;
         /// <summary>HOST: what was sent on this connection, in order.</summary>
         public readonly List<KeyValuePair<short, byte[]>> sent = new List<KeyValuePair<short, byte[]>>();
 
@@ -156,7 +155,7 @@ namespace UnityEngine.Networking
         /// <summary>HOST: a remote player connects; what is sent to it stays in its 'sent' list.</summary>
         public static NetworkConnection AddRemoteConnection()
         {
-            var conn = new NetworkConnection { hostId = 0, connectionId = conns.Count };
+            var conn = new NetworkConnection { hostId = 0 };
             conns.Add(conn);
             return conn;
         }

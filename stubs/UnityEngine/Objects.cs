@@ -287,7 +287,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
 
@@ -335,7 +335,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; } = 0.02f;
     }
 
     public static class Random
@@ -373,7 +372,6 @@ namespace UnityEngine
             Input.down.Clear();
             Input.down.UnionWith(Input.pressed);
             Input.pressed.Clear();
-            Time.deltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
             Run("FixedUpdate");
