@@ -19,6 +19,11 @@ public static class Program
         if (args.Length > 0) UnityEngine.Random.InitState(int.Parse(args[0]));
         LoadPlugins();
         Level level = new Level();
+        if (level.List.GetPlaceableByIndex(level.List.GetIndexForPlaceable("Lucky Wheel")) == null)
+        {
+            Console.WriteLine("The game's block list has no \"Lucky Wheel\" block, so no round is played.");
+            return;
+        }
         level.Player2.StandAt(new Vector3(-6f, 0f));
 
         InventoryBook book = InventoryBook.Create();

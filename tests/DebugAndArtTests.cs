@@ -95,6 +95,18 @@ namespace UCHLuckyWheel.Tests
                 Assert.Equal(1, CountIn(output, "'" + file + "' nicht gefunden"));
         }
 
+        [Theory]
+        [InlineData("[General]\nEnabled = false", "geladen, aber per Config deaktiviert.")]
+        [InlineData("[Block]\nShapeTemplate = Quadruple Block", "[Block] Vorlage 'Quadruple Block' nicht gefunden oder ohne PickableBlock")]
+        public void WithNoWheelBlockTheExampleSaysSoAndEndsWithoutARound(string config, string logged)
+        {
+            string output = Run(dir => File.WriteAllText(
+                Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config")).FullName, "pelmevia.uch.luckywheel.cfg"), config));
+            Assert.Contains(logged, output);
+            Assert.Contains("The game's block list has no \"Lucky Wheel\" block, so no round is played.", output);
+            Assert.DoesNotContain("[Wheel]", output);
+        }
+
         [Fact]
         public void CustomArtFromTexturesIsLoadedAndUsedAtItsSize()
         {
