@@ -19,7 +19,7 @@ public static class Program
         if (args.Length > 0) UnityEngine.Random.InitState(int.Parse(args[0]));
         LoadPlugins();
         Level level = new Level();
-        if (level.List.GetPlaceableByIndex(level.List.GetIndexForPlaceable("Lucky Wheel")) == null)
+        if (level.WheelPrefab == null)
         {
             Console.WriteLine("The game's block list has no \"Lucky Wheel\" block, so no round is played.");
             return;
@@ -92,11 +92,13 @@ public class Level
         Score = go.AddComponent<ScoreKeeper>();
     }
 
-    /// <summary>The wheel taken as the game takes a block, by its index, and placed by that player.</summary>
+    /// <summary>The wheel as the game takes a block, by its index; null when the list gives none.</summary>
+    public Placeable WheelPrefab => List.GetPlaceableByIndex(List.GetIndexForPlaceable("Lucky Wheel"));
+
+    /// <summary>The wheel placed by that player.</summary>
     public Placeable PlaceWheel(Vector3 at, int player)
     {
-        Placeable prefab = List.GetPlaceableByIndex(List.GetIndexForPlaceable("Lucky Wheel"));
-        Placeable placed = Object.Instantiate(prefab, null);
+        Placeable placed = Object.Instantiate(WheelPrefab, null);
         placed.transform.position = at;
         placed.Place(player, true, false);
         return placed;
