@@ -18,6 +18,8 @@ namespace UCHLuckyWheel
         public int Level;    // Risiko-Stufe: +1 Todfeld pro Stufe, +1 Auszahlung pro Münztreffer
         public int Field;    // 0 .. 3
         public float Duration;
+        public int DeathFields;   // the host's death and coin fields at Level; each client's config may differ
+        public int CoinFields;
 
         public override void Serialize(NetworkWriter writer)
         {
@@ -26,6 +28,8 @@ namespace UCHLuckyWheel
             writer.Write(Level);
             writer.Write(Field);
             writer.Write(Duration);
+            writer.Write(DeathFields);
+            writer.Write(CoinFields);
         }
 
         public override void Deserialize(NetworkReader reader)
@@ -35,6 +39,8 @@ namespace UCHLuckyWheel
             Level = reader.ReadInt32();
             Field = reader.ReadInt32();
             Duration = reader.ReadSingle();
+            DeathFields = reader.ReadInt32();
+            CoinFields = reader.ReadInt32();
         }
     }
 
@@ -200,13 +206,14 @@ namespace UCHLuckyWheel
             }
         }
 
-        internal static void BroadcastSpin(int blockId, uint charNetId, int level, int field, float duration)
+        internal static void BroadcastSpin(int blockId, uint charNetId, int level, int field, float duration, int deathFields, int coinFields)
         {
             if (!netEnabled || !IsHost)
             {
                 return;
             }
-            WheelMsg msg = new WheelMsg { BlockId = blockId, CharNetId = charNetId, Level = level, Field = field, Duration = duration };
+            WheelMsg msg = new WheelMsg { BlockId = blockId, CharNetId = charNetId, Level = level, Field = field, Duration = duration,
+                                          DeathFields = deathFields, CoinFields = coinFields };
             foreach (NetworkConnection conn in NetworkServer.connections)
             {
                 // Connections with hostId -1 are skipped; the host's own client would otherwise
@@ -234,7 +241,7 @@ namespace UCHLuckyWheel
             // bekommt sie ebenfalls und würde die Drehung doppelt starten.
             if (!IsHost)
             {
-                LuckyWheelTrap.OnSpinFromHost(msg.BlockId, msg.CharNetId, msg.Level, msg.Field, msg.Duration);
+                LuckyWheelTrap.OnSpinFromHost(msg.BlockId, msg.CharNetId, msg.Level, msg.Field, msg.Duration, msg.DeathFields, msg.CoinFields);
             }
         }
 
@@ -430,16 +437,16 @@ namespace UCHLuckyWheel
             // Drawn above the block, the pointer above the wheel.
             wheelRenderer.sortingOrder = baseOrder + 2;
             pointerRenderer.sortingOrder = baseOrder + 3;
-            ShowLevel(0);
+            ShowLevel(0, DeathFieldsAt(0), CoinFieldsAt(0));
 
             UpdateVisualPosition();
         }
 
-        void ShowLevel(int level)
+        void ShowLevel(int level, int deathFields, int coinFields)
         {
             spinLevel = level;
-            spinDeathFields = DeathFieldsAt(level);
-            spinCoinFields = CoinFieldsAt(level);
+            spinDeathFields = deathFields;
+            spinCoinFields = coinFields;
             // Layout key for the sprite cache; unique because both counts stay within 0..4.
             int layout = spinDeathFields * 10 + spinCoinFields;
             if (layout != builtLayout && wheel != null)
@@ -679,13 +686,13 @@ namespace UCHLuckyWheel
             // Einmal entscheiden, dann an alle: jeder liest dieselbe Zahl.
             int field = UnityEngine.Random.Range(0, FieldCount);
             float duration = Mathf.Max(0.5f, Plugin.SpinDuration.Value);
-            // Broadcast before the local spin so clients get the same field, level and duration;
-            // it does nothing unless sync is on and this is the host.
-            LuckyNet.BroadcastSpin(block.ID, c.netId.Value, level, field, duration);
-            BeginSpin(c, level, field, duration);
+            // Broadcast before the local spin so clients get the same field, level, duration and
+            // field counts; it does nothing unless sync is on and this is the host.
+            LuckyNet.BroadcastSpin(block.ID, c.netId.Value, level, field, duration, DeathFieldsAt(level), CoinFieldsAt(level));
+            BeginSpin(c, level, field, duration, DeathFieldsAt(level), CoinFieldsAt(level));
         }
 
-        internal static void OnSpinFromHost(int blockId, uint charNetId, int level, int field, float duration)
+        internal static void OnSpinFromHost(int blockId, uint charNetId, int level, int field, float duration, int deathFields, int coinFields)
         {
             LuckyWheelTrap trap = FindByBlockId(blockId);
             if (trap == null)
@@ -703,7 +710,7 @@ namespace UCHLuckyWheel
             // Cleared before BeginSpin so ReleasePending later never unfreezes the figure that is
             // now the captive.
             trap.pending = null;
-            trap.BeginSpin(c, level, field, duration);
+            trap.BeginSpin(c, level, field, duration, deathFields, coinFields);
         }
 
         internal static void OnDeniedByHost(int blockId, uint charNetId)
@@ -755,14 +762,14 @@ namespace UCHLuckyWheel
             return go != null ? go.GetComponent<Character>() : null;
         }
 
-        void BeginSpin(Character c, int level, int field, float duration)
+        void BeginSpin(Character c, int level, int field, float duration, int deathFields, int coinFields)
         {
             captive = c;
             if (c != null && c.hasAuthority && !c.Frozen)
             {
                 c.Freeze(false, true, false);
             }
-            StartSpin(field, level, duration);
+            StartSpin(field, level, duration, deathFields, coinFields);
             Plugin.Log.LogInfo("[Wheel] '" + (c != null ? c.name : "?") + "' gefangen auf Block id=" + block.ID +
                                "; Risiko-Stufe " + level + " (" + spinDeathFields + " Tod, " + spinCoinFields +
                                " Münze x" + CoinPayoutAt(level) + "); Ergebnis Feld " + result + " (" + OutcomeOf(result) +
@@ -775,14 +782,14 @@ namespace UCHLuckyWheel
             if (state == State.Idle)
             {
                 captive = null;
-                StartSpin(UnityEngine.Random.Range(0, 4), 0, Mathf.Max(0.5f, Plugin.SpinDuration.Value));
+                StartSpin(UnityEngine.Random.Range(0, 4), 0, Mathf.Max(0.5f, Plugin.SpinDuration.Value), DeathFieldsAt(0), CoinFieldsAt(0));
                 Plugin.Log.LogInfo("[Wheel] Demo-Drehung, Ergebnis Feld " + result + " (" + OutcomeOf(result) + ")");
             }
         }
 
-        void StartSpin(int field, int level, float duration)
+        void StartSpin(int field, int level, float duration, int deathFields, int coinFields)
         {
-            ShowLevel(level);
+            ShowLevel(level, deathFields, coinFields);
             result = field;
             spinDuration = duration;
             spinStart = Time.time;
@@ -815,7 +822,7 @@ namespace UCHLuckyWheel
                 {
                     state = State.Idle;
                     // The wheel shows level 0 again only after the cooldown ends.
-                    ShowLevel(0);
+                    ShowLevel(0, DeathFieldsAt(0), CoinFieldsAt(0));
                 }
                 return;
             }

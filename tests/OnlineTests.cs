@@ -20,9 +20,9 @@ namespace UCHLuckyWheel.Tests
         }
 
         /// <summary>This game is a client of a remote host, every player with the mod.</summary>
-        static World Client()
+        static World Client(string config = null)
         {
-            var w = new World();
+            var w = new World(config);
             NetworkServer.Shutdown();
             w.Level.Lobby.IsHost = false;
             w.Level.Lobby.IsInOnlineGame = true;
@@ -84,7 +84,7 @@ namespace UCHLuckyWheel.Tests
                 var sent = Assert.Single(conn.sent);
                 Assert.Equal(20102, sent.Key);
                 WheelMsg spin = World.Read(sent.Value);
-                Assert.Equal((wheel.ID, remote.netId.Value, 0, 3f), (spin.BlockId, spin.CharNetId, spin.Level, spin.Duration));
+                Assert.Equal((wheel.ID, remote.netId.Value, 0, 3f, 1, 1), (spin.BlockId, spin.CharNetId, spin.Level, spin.Duration, spin.DeathFields, spin.CoinFields));
                 Assert.True(World.Logged("Ergebnis Feld " + spin.Field));
             }
         }
@@ -122,7 +122,7 @@ namespace UCHLuckyWheel.Tests
         [Fact]
         public void TheClientAsksTheHostAndSpinsAsTheHostSays()
         {
-            var w = Client();
+            var w = Client("[Wheel]\nDeathFields = 3\n");
             NetworkClient client = w.Level.Lobby.client;
             Placeable wheel = w.Wheel();
             w.Onto(w.P1, wheel);
@@ -133,7 +133,7 @@ namespace UCHLuckyWheel.Tests
             Assert.Equal((wheel.ID, w.P1.netId.Value), (ask.BlockId, ask.CharNetId));
             Assert.False(World.Logged("gefangen"));
 
-            client.Receive(20102, World.Bytes(new WheelMsg { BlockId = wheel.ID, CharNetId = ask.CharNetId, Level = 1, Field = 2, Duration = 2f }));
+            client.Receive(20102, World.Bytes(new WheelMsg { BlockId = wheel.ID, CharNetId = ask.CharNetId, Level = 1, Field = 2, Duration = 2f, DeathFields = 2, CoinFields = 1 }));
             Assert.True(World.Logged("'Player1' gefangen auf Block id=1; Risiko-Stufe 1 (2 Tod, 1 Münze x2); Ergebnis Feld 2 (Coin), Drehdauer 2.0s"));
             World.Seconds(1.9f);
             Assert.True(w.P1.Frozen);
