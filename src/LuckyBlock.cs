@@ -37,6 +37,8 @@ namespace UCHLuckyWheel
             catch (Exception ex)
             {
                 Plugin.Log.LogError("[Block] Erzeugen des Glücksrad-Blocks fehlgeschlagen: " + ex);
+                // A half-built holder would stay hidden for good; the next call builds a new one.
+                if (holder != null) UnityEngine.Object.Destroy(holder);
                 return false;
             }
         }
