@@ -54,8 +54,8 @@ namespace UCHLuckyWheel
             PickableBlock[] pool = null;
             Vector2 spot = Vector2.zero;
             float bestDistance = -1f;
-            PickableBlock variorum = null;
-            string suche = Plugin.BaseBlock.Value;
+            PickableBlock templateBlock = null;
+            string templateName = Plugin.BaseBlock.Value;
             foreach (InventoryPage page in book.InventoryPages)
             {
                 if (page == null || !IsInventoryPage(page) || page.pagePaper == null) continue;
@@ -81,8 +81,8 @@ namespace UCHLuckyWheel
                     }
                     // The first block anywhere in the book that was made from the template sets
                     // the scale, so the wheel matches the size of its template.
-                    if (variorum == null && b.placeablePrefab != null && b.placeablePrefab.Name == suche)
-                        variorum = b;
+                    if (templateBlock == null && b.placeablePrefab != null && b.placeablePrefab.Name == templateName)
+                        templateBlock = b;
                 }
                 Vector2 einSpot;
                 float frei = FindFreeSpot(page, blocks, out einSpot);
@@ -105,21 +105,21 @@ namespace UCHLuckyWheel
 
             // Pool is never empty here, because pages without blocks were skipped. The first block
             // gives the parent, rotation, depth and layer.
-            PickableBlock variant = pool[0];
-            PickableBlock size = variorum != null ? variorum : variant;
-            PickableBlock added = UnityEngine.Object.Instantiate(LuckyBlock.PickablePrefab, variant.transform.parent);
+            PickableBlock firstBlock = pool[0];
+            PickableBlock sizeBlock = templateBlock != null ? templateBlock : firstBlock;
+            PickableBlock added = UnityEngine.Object.Instantiate(LuckyBlock.PickablePrefab, firstBlock.transform.parent);
             added.name = "LuckyWheelBlock_Inventory";
             added.gameObject.AddComponent<LuckyInventoryMarker>();
 
-            added.transform.localRotation = variant.transform.localRotation;
-            added.transform.localScale = size.transform.localScale;
-            added.transform.position = new Vector3(spot.x, spot.y, variant.transform.position.z);
+            added.transform.localRotation = firstBlock.transform.localRotation;
+            added.transform.localScale = sizeBlock.transform.localScale;
+            added.transform.position = new Vector3(spot.x, spot.y, firstBlock.transform.position.z);
 
-            int layer = variant.gameObject.layer;
+            int layer = firstBlock.gameObject.layer;
             // The layer is copied to every child, so the inventory camera renders the whole block.
             foreach (Transform t in added.GetComponentsInChildren<Transform>(true))
                 t.gameObject.layer = layer;
-            SpriteRenderer art = FirstArt(variant);
+            SpriteRenderer art = FirstArt(firstBlock);
             if (art != null)
                 foreach (SpriteRenderer r in added.GetComponentsInChildren<SpriteRenderer>(true))
                     r.sortingLayerID = art.sortingLayerID;
@@ -135,7 +135,7 @@ namespace UCHLuckyWheel
 
             Plugin.Log.LogInfo("[Inventar] Glücksrad-Block eingetragen auf Seite '" + which.name + "' (" + which.pageType + ") "
                 + "bei (" + spot.x.ToString("F2") + ", " + spot.y.ToString("F2") + "), freier Abstand " + bestDistance.ToString("F2") + ", "
-                + "Größe von '" + size.name + "', Ebene " + LayerMask.LayerToName(layer) + " (" + layer + "), "
+                + "Größe von '" + sizeBlock.name + "', Ebene " + LayerMask.LayerToName(layer) + " (" + layer + "), "
                 + "Sortierebene '" + (art != null ? art.sortingLayerName : "?") + "'");
         }
 

@@ -479,10 +479,10 @@ namespace UCHLuckyWheel
             visualRoot.transform.localScale = Vector3.one * (size / drawRadius);
             // A mirrored block puts the wheel on the other side of its centre.
             float mirror = base.transform.lossyScale.x < 0f ? -1f : 1f;
-            float spikeX = bounds.center.x +
+            float wheelX = bounds.center.x +
                            mirror * WheelGraphics.WheelOffsetFraction * bounds.size.x;
             visualRoot.transform.position = new Vector3(
-                spikeX,
+                wheelX,
                 bounds.max.y + size + Plugin.WheelHeight.Value,
                 base.transform.position.z);
             if (pointerRenderer != null)

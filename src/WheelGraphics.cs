@@ -278,8 +278,8 @@ namespace UCHLuckyWheel
                 return cached;
             }
 
-            var violetDark = new Color(0.47f, 0.24f, 0.72f);
-            var violet = new Color(0.26f, 0.12f, 0.45f);
+            var violetLight = new Color(0.47f, 0.24f, 0.72f);
+            var violetDark = new Color(0.26f, 0.12f, 0.45f);
             var cream = new Color(1f, 0.97f, 0.85f);
 
             var tex = NewTexture(pw, ph);
@@ -325,7 +325,7 @@ namespace UCHLuckyWheel
                         else
                         {
                             // Farbverlauf von dunklem Violett (unten) nach hellerem Violett (oben)
-                            c = Color.Lerp(violet, violetDark, y / (float)(ph - 1));
+                            c = Color.Lerp(violetDark, violetLight, y / (float)(ph - 1));
                             // Zierkreise: abwechselnd golden und hell, mit dunklem Rand
                             int zone = Mathf.Clamp((int)(x / cell), 0, cells - 1);
                             float segCx = (zone + 0.5f) * cell;
