@@ -19,8 +19,8 @@ namespace UCHLuckyWheel
         /// </summary>
         private const int GridX = 13;
         /// <summary>
-        /// Cell x maps to x/12 and cell y to y/16, so the first and last cells land on the edges of
-        /// the search box. These two values have to match GridX-1 and GridY-1.
+        /// Cell x maps to x/(GridX-1) and cell y to y/(GridY-1), so the first and last cells land on
+        /// the edges of the search box.
         /// </summary>
         private const int GridY = 17;
 
@@ -192,7 +192,7 @@ namespace UCHLuckyWheel
             for (int x = 0; x < GridX; x++)
                 for (int y = 0; y < GridY; y++)
                 {
-                    Vector2 cell = new Vector2(Mathf.Lerp(left, right, x / 12f), Mathf.Lerp(bottom, top, y / 16f));
+                    Vector2 cell = new Vector2(Mathf.Lerp(left, right, x / (GridX - 1f)), Mathf.Lerp(bottom, top, y / (GridY - 1f)));
                     float nearest = float.MaxValue;
                     foreach (PickableBlock b in blocks)
                     {

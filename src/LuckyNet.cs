@@ -121,10 +121,10 @@ namespace UCHLuckyWheel
             // This player's version is written to the Steam lobby member data only when it
             // differs, so others can compare it.
             if (id.IsValid() &&
-                Steamworks.SteamMatchmaking.GetLobbyMemberData(id, Steamworks.SteamUser.GetSteamID(), PresenceKey) != "0.8.6")
+                Steamworks.SteamMatchmaking.GetLobbyMemberData(id, Steamworks.SteamUser.GetSteamID(), PresenceKey) != Plugin.Version)
             {
-                Steamworks.SteamMatchmaking.SetLobbyMemberData(id, PresenceKey, "0.8.6");
-                Plugin.LogVerbose("[Net] Version 0.8.6 in der Steam-Lobby eingetragen");
+                Steamworks.SteamMatchmaking.SetLobbyMemberData(id, PresenceKey, Plugin.Version);
+                Plugin.LogVerbose("[Net] Version " + Plugin.Version + " in der Steam-Lobby eingetragen");
             }
 
             // Handlers are registered again on every tick so a new client or server after a lobby
@@ -184,12 +184,12 @@ namespace UCHLuckyWheel
                 string presence = Steamworks.SteamMatchmaking.GetLobbyMemberData(lobby, id, PresenceKey);
                 // An empty value means the member has no mod; any other value is a different
                 // version.
-                if (presence != "0.8.6")
+                if (presence != Plugin.Version)
                 {
                     string name = Steamworks.SteamFriends.GetFriendPersonaName(id);
                     why = string.IsNullOrEmpty(presence)
                          ? "'" + name + "' hat den Mod nicht"
-                         : "'" + name + "' hat Version " + presence + " statt 0.8.6";
+                         : "'" + name + "' hat Version " + presence + " statt " + Plugin.Version;
                     return false;
                 }
             }
@@ -475,7 +475,7 @@ namespace UCHLuckyWheel
             // The wheel is at least 0.2 wide and scales with block width; the visual is scaled so
             // the drawn radius (0.9 of the rim) matches that size.
             float size = Mathf.Max(0.2f, bounds.size.x * Plugin.WheelSize.Value);
-            float drawRadius = 0.9f * rim;
+            float drawRadius = WheelGraphics.WheelRadius * rim;
             visualRoot.transform.localScale = Vector3.one * (size / drawRadius);
             // A mirrored block puts the wheel on the other side of its centre.
             float mirror = base.transform.lossyScale.x < 0f ? -1f : 1f;
@@ -782,7 +782,7 @@ namespace UCHLuckyWheel
             if (state == State.Idle)
             {
                 captive = null;
-                StartSpin(UnityEngine.Random.Range(0, 4), 0, Mathf.Max(0.5f, Plugin.SpinDuration.Value), DeathFieldsAt(0), CoinFieldsAt(0));
+                StartSpin(UnityEngine.Random.Range(0, FieldCount), 0, Mathf.Max(0.5f, Plugin.SpinDuration.Value), DeathFieldsAt(0), CoinFieldsAt(0));
                 Plugin.Log.LogInfo("[Wheel] Demo-Drehung, Ergebnis Feld " + result + " (" + OutcomeOf(result) + ")");
             }
         }

@@ -31,7 +31,7 @@ namespace UCHLuckyWheel.Patches
         private static void Postfix(string Name, ref int __result)
         {
             // Only the block's name is remapped. Every other name keeps the game's own result.
-            if (Name == "Lucky Wheel")
+            if (Name == LuckyBlock.BlockName)
             {
                 __result = LuckyIndex.Value;
             }
