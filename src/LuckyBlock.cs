@@ -90,8 +90,7 @@ namespace UCHLuckyWheel
             // was copied from.
             placeable.FilterOverride = new Placeable[] { source };
 
-            Transform art = placeable.transform;
-            SpriteRenderer newArt = ReplaceArt(art, placeable.ArtSprites, "LuckyWheelArt", art);
+            SpriteRenderer newArt = ReplaceArt(placeable.transform, placeable.ArtSprites, "LuckyWheelArt", placeable.transform);
             if (newArt != null) placeable.ArtSprites = new SpriteRenderer[] { newArt };
 
             placeable.gameObject.AddComponent<LuckyWheelTrap>();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -121,9 +122,9 @@ namespace UCHLuckyWheel
             // This player's version is written to the Steam lobby member data only when it
             // differs, so others can compare it.
             if (id.IsValid() &&
-                Steamworks.SteamMatchmaking.GetLobbyMemberData(id, Steamworks.SteamUser.GetSteamID(), PresenceKey) != Plugin.Version)
+                SteamMatchmaking.GetLobbyMemberData(id, SteamUser.GetSteamID(), PresenceKey) != Plugin.Version)
             {
-                Steamworks.SteamMatchmaking.SetLobbyMemberData(id, PresenceKey, Plugin.Version);
+                SteamMatchmaking.SetLobbyMemberData(id, PresenceKey, Plugin.Version);
                 Plugin.LogVerbose("[Net] Version " + Plugin.Version + " in der Steam-Lobby eingetragen");
             }
 
@@ -170,7 +171,7 @@ namespace UCHLuckyWheel
                 why = "keine Steam-Lobby";
                 return false;
             }
-            int n = Steamworks.SteamMatchmaking.GetNumLobbyMembers(lobby);
+            int n = SteamMatchmaking.GetNumLobbyMembers(lobby);
             // With fewer than two members there is no one to sync with, so each game decides on
             // its own.
             if (n < 2)
@@ -180,13 +181,13 @@ namespace UCHLuckyWheel
             }
             for (int i = 0; i < n; i++)
             {
-                CSteamID id = Steamworks.SteamMatchmaking.GetLobbyMemberByIndex(lobby, i);
-                string presence = Steamworks.SteamMatchmaking.GetLobbyMemberData(lobby, id, PresenceKey);
+                CSteamID id = SteamMatchmaking.GetLobbyMemberByIndex(lobby, i);
+                string presence = SteamMatchmaking.GetLobbyMemberData(lobby, id, PresenceKey);
                 // An empty value means the member has no mod; any other value is a different
                 // version.
                 if (presence != Plugin.Version)
                 {
-                    string name = Steamworks.SteamFriends.GetFriendPersonaName(id);
+                    string name = SteamFriends.GetFriendPersonaName(id);
                     why = string.IsNullOrEmpty(presence)
                          ? "'" + name + "' hat den Mod nicht"
                          : "'" + name + "' hat Version " + presence + " statt " + Plugin.Version;
@@ -288,12 +289,10 @@ namespace UCHLuckyWheel
             get { return Mathf.Clamp(Plugin.CoinFields.Value, 0, FieldCount - DeathFieldCount); }
         }
 
-        internal static readonly System.Collections.Generic.List<LuckyWheelTrap> All =
-            new System.Collections.Generic.List<LuckyWheelTrap>();
+        internal static readonly List<LuckyWheelTrap> All = new List<LuckyWheelTrap>();
 
         // Drehungen pro Figur und Runde; jede Drehung steigert die Risiko-Stufe.
-        static readonly System.Collections.Generic.Dictionary<Character, int> spinsThisRound =
-            new System.Collections.Generic.Dictionary<Character, int>();
+        static readonly Dictionary<Character, int> spinsThisRound = new Dictionary<Character, int>();
 
         // Risiko-Stufe einer Figur, wie sie beim nächsten Treffer gilt (Obergrenze per Config).
         internal static int RiskLevelOf(Character c)
@@ -423,9 +422,8 @@ namespace UCHLuckyWheel
             GameObject pointer = new GameObject("Pointer");
             pointer.transform.SetParent(visualRoot.transform, false);
             pointer.transform.localScale = Vector3.one * PointerScale;
-            SpriteRenderer pointerRenderer = pointer.AddComponent<SpriteRenderer>();
+            pointerRenderer = pointer.AddComponent<SpriteRenderer>();
             pointerRenderer.sprite = WheelGraphics.PointerSprite;
-            this.pointerRenderer = pointerRenderer;
 
             SpriteRenderer blockRenderer = GetComponentInChildren<SpriteRenderer>();
             if (blockRenderer != null)
@@ -478,13 +476,13 @@ namespace UCHLuckyWheel
             float drawRadius = WheelGraphics.WheelRadius * rim;
             visualRoot.transform.localScale = Vector3.one * (size / drawRadius);
             // A mirrored block puts the wheel on the other side of its centre.
-            float mirror = base.transform.lossyScale.x < 0f ? -1f : 1f;
+            float mirror = transform.lossyScale.x < 0f ? -1f : 1f;
             float wheelX = bounds.center.x +
                            mirror * WheelGraphics.WheelOffsetFraction * bounds.size.x;
             visualRoot.transform.position = new Vector3(
                 wheelX,
                 bounds.max.y + size + Plugin.WheelHeight.Value,
-                base.transform.position.z);
+                transform.position.z);
             if (pointerRenderer != null)
             {
                 pointerRenderer.transform.localPosition = new Vector3(

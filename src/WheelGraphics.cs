@@ -299,8 +299,8 @@ namespace UCHLuckyWheel
                 for (int x = 0; x < pw; x++)
                 {
                     // Abstand zu den Ecken, von denen nur die abgerundeten zählen
-                    float cx = Mathf.Max(new float[] { corner - x, x - (pw - 1 - corner), 0f });
-                    float cy = Mathf.Max(new float[] { corner - y, y - (ph - 1 - corner), 0f });
+                    float cx = Mathf.Max(corner - x, x - (pw - 1 - corner), 0f);
+                    float cy = Mathf.Max(corner - y, y - (ph - 1 - corner), 0f);
                     float cornerDist = Mathf.Sqrt(cx * cx + cy * cy);
 
                     Color c;
