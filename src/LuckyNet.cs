@@ -684,10 +684,12 @@ namespace UCHLuckyWheel
             // Einmal entscheiden, dann an alle: jeder liest dieselbe Zahl.
             int field = UnityEngine.Random.Range(0, FieldCount);
             float duration = Mathf.Max(0.5f, Plugin.SpinDuration.Value);
+            int deathFields = DeathFieldsAt(level);
+            int coinFields = CoinFieldsAt(level);
             // Broadcast before the local spin so clients get the same field, level, duration and
             // field counts; it does nothing unless sync is on and this is the host.
-            LuckyNet.BroadcastSpin(block.ID, c.netId.Value, level, field, duration, DeathFieldsAt(level), CoinFieldsAt(level));
-            BeginSpin(c, level, field, duration, DeathFieldsAt(level), CoinFieldsAt(level));
+            LuckyNet.BroadcastSpin(block.ID, c.netId.Value, level, field, duration, deathFields, coinFields);
+            BeginSpin(c, level, field, duration, deathFields, coinFields);
         }
 
         internal static void OnSpinFromHost(int blockId, uint charNetId, int level, int field, float duration, int deathFields, int coinFields)
